@@ -1,0 +1,17 @@
+using VelreRo.SchemaCompare.Core.Contracts;
+using VelreRo.SchemaCompare.Diagnostics;
+
+namespace VelreRo.SchemaCompare.Services;
+
+/// <summary>How rollback SQL for a script was derived.</summary>
+public enum RollbackKind
+{
+    /// <summary>No rollback SQL.</summary>
+    None,
+    RestoreDefinition,
+    /// <summary>
+    /// DropCreated undoes a created object by dropping it.
+    /// </summary>
+    DropCreated,
+    Manual
+}
