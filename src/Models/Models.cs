@@ -3,6 +3,8 @@ namespace VelreRo.SchemaCompare.Models;
 public sealed class ConnectionInfo
 {
     public string Instance { get; set; } = "";
+    /// <summary>The server label, the same as Instance.</summary>
+    public string Server => Instance;
     public int Port { get; set; }
     public AuthMode Auth { get; set; }
     public string UserName { get; set; } = "";
@@ -266,4 +268,48 @@ public sealed class CompareSummaryDto
     /// Same -1 "not checked" sentinel as CompareSummary.RemainingDiffs.
     /// </summary>
     public int RemainingDiffs { get; set; } = -1;
+}
+
+/// <summary>Compare, script and deploy settings for one run; saved as JSON in a CompareProject.</summary>
+public sealed class CompareOptions
+{
+    public bool GenerateSyncScript { get; set; } = true;
+    public bool Apply { get; set; }
+    public bool WrapInTransaction { get; set; }
+    public bool AllowNonTransactionalApply { get; set; }
+    public bool BackupBeforeDeploy { get; set; }
+    public bool BackupCopyOnly { get; set; }
+    public bool IncludeDrops { get; set; }
+    public bool IncludeSecurityPrincipals { get; set; }
+    public List<string> IncludeObjectTypes { get; set; } = new();
+    public string ExcludeSchemas { get; set; } = "";
+    public string ExcludeNamePatterns { get; set; } = "";
+    public string IgnoreFlags { get; set; } = "";
+    public string ProjectName { get; set; } = "";
+    public string OutputPath { get; set; } = "";
+    public string BackupDirectory { get; set; } = "";
+    public string NetworkProtocol { get; set; } = "TcpIp";
+    public int ConnectionTimeout { get; set; } = 30;
+}
+
+/// <summary>One difference, flattened for the GUI schema browser and the JSON result.</summary>
+public sealed class DifferenceItem
+{
+    public string Database { get; set; } = "";
+    public string ObjectType { get; set; } = "";
+    public string ObjectName { get; set; } = "";
+    public string Status { get; set; } = "";
+    public string Details { get; set; } = "";
+    public string Risk { get; set; } = "";
+    public string RiskNote { get; set; } = "";
+
+    /// <summary>Derived from Status; Ignored rows are the only ones that are not material.</summary>
+    public DiffKind Kind => Status switch
+    {
+        ComparisonMatchStatus.MissingInTarget => DiffKind.Add,
+        ComparisonMatchStatus.DefinitionMismatch => DiffKind.Update,
+        ComparisonMatchStatus.ExtraInTarget => DiffKind.Extra,
+        "Ignored" => DiffKind.Ignored,
+        _ => DiffKind.Other
+    };
 }

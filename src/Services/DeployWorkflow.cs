@@ -1,6 +1,5 @@
 using Microsoft.Data.SqlClient;
 using VelreRo.SchemaCompare.Engine.Core.Differences;
-using VelreRo.SchemaCompare.Engine.Core.Diagnostics;
 
 namespace VelreRo.SchemaCompare.Services;
 

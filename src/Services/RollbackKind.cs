@@ -1,6 +1,3 @@
-using VelreRo.SchemaCompare.Core.Contracts;
-using VelreRo.SchemaCompare.Diagnostics;
-
 namespace VelreRo.SchemaCompare.Services;
 
 /// <summary>How rollback SQL for a script was derived.</summary>

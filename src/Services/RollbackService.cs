@@ -60,9 +60,8 @@ public sealed class RollbackService
             progress?.Report($"Applying {manifest.Count} rollback batch(es) on [{db}] (schema DDL only)...");
             if (plan.ManualCount > 0)
                 progress?.Report($"  {plan.ManualCount} action(s) require manual review and will not be auto-applied.");
-            // Prerequisites are excluded so only the guarded rollback statements run, and
-            // dependency order is kept.
-            return await deploy.ApplyAutoScriptsAsync(target, db, manifest, progress, ct, includePrerequisites: false, ignoreDependencyOrder: false)
+            // Only the guarded rollback statements run, in plan order.
+            return await deploy.ApplyAutoScriptsAsync(target, db, manifest, progress, ct)
                 .ConfigureAwait(false);
         }
         finally

@@ -3,11 +3,6 @@ using System.Collections.Generic;
 
 namespace VelreRo.SchemaCompare.Services;
 
-/// <summary>
-/// Context lines belong to both sides; Add and Remove belong to one side only.
-/// </summary>
-public enum DiffOperation { Context, Add, Remove }
-
 public sealed class DiffLine
 {
     public DiffOperation Operation { get; init; }

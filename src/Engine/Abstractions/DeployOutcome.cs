@@ -16,3 +16,10 @@ public sealed class DeployOutcome
     public List<DeployFailureRecord> FailedScripts { get; } = [];
     public string ApplyStatus { get; set; } = "";
 }
+
+/// <summary>One script that failed during apply, with its error.</summary>
+public sealed class DeployFailureRecord
+{
+    public string FileName { get; set; } = "";
+    public string Error { get; set; } = "";
+}

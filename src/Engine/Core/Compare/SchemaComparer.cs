@@ -201,7 +201,7 @@ public sealed class SchemaComparer
         // A null or empty filter means every object type, in ObjectTypeOrder.All order.
         if (includeObjectTypes == null || includeObjectTypes.Count == 0)
             return ObjectTypeOrder.All;
-        return ObjectTypeOrder.Resolve(includeObjectTypes, restoreSecurityDeployment: false);
+        return ObjectTypeOrder.Resolve(includeObjectTypes, includeSecurity: false);
     }
 
     private static Dictionary<string, NamedObjectModel> GetCollection(DatabaseModel db, string type) => type switch
@@ -538,7 +538,7 @@ public sealed class SchemaComparer
                 continue;
             // Only plain indexes that exist only on the target are dropped. Unique and PK keys
             // that exist only on the target are never scripted.
-            if (ix.IndexKeyType != IndexKeyType.NonUnique)
+            if (ix.IndexKeyType != IndexKeyType.None)
                 continue;
             if (!_includeDrops)
                 continue;

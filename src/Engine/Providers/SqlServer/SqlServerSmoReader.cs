@@ -54,8 +54,8 @@ public sealed class SqlServerSmoReader : ISchemaReader
 
         // Two option sets exist because tables are scripted twice: once with foreign keys for the
         // canonical comparison text, once without for the create DDL.
-        var opts = SmoScripting.NewScriptingOptions(ignoreForeignKeys: false);
-        var optsNoFk = SmoScripting.NewScriptingOptions(ignoreForeignKeys: true);
+        var opts = SmoScripting.NewScriptingOptions(noForeignKeys: false);
+        var optsNoFk = SmoScripting.NewScriptingOptions(noForeignKeys: true);
 
         // Types are visited in the order ResolveTypes returns; an unrecognised type name matches
         // no case and is silently skipped.
@@ -131,7 +131,7 @@ public sealed class SqlServerSmoReader : ISchemaReader
 
     // ----------------------------------------------------------- object types ---
     private static IReadOnlyList<string> ResolveTypes(IReadOnlyList<string> includeObjectTypes) =>
-        ObjectTypeOrder.Resolve(includeObjectTypes, excludeServerObjects: false);
+        ObjectTypeOrder.Resolve(includeObjectTypes, includeSecurity: false);
 
     private static readonly HashSet<string> BuiltInSchemas = new(StringComparer.OrdinalIgnoreCase)
     {
@@ -186,7 +186,7 @@ public sealed class SqlServerSmoReader : ISchemaReader
         }
     }
 
-    private static void ReadTypes(SmoCollectionBase collection, Dictionary<string, TypeModel> dest,
+    private static void ReadTypes(System.Collections.ICollection collection, Dictionary<string, TypeModel> dest,
         HashSet<string> exclude, ScriptingOptions opts)
     {
         foreach (SqlSmoObject t in collection)
@@ -209,7 +209,7 @@ public sealed class SqlServerSmoReader : ISchemaReader
         }
     }
 
-    private static void ReadNamed<TModel>(SmoCollectionBase collection, Dictionary<string, TModel> dest,
+    private static void ReadNamed<TModel>(System.Collections.ICollection collection, Dictionary<string, TModel> dest,
         HashSet<string> exclude, ScriptingOptions opts, Func<TModel> factory)
         where TModel : NamedObjectModel
     {
@@ -244,7 +244,7 @@ public sealed class SqlServerSmoReader : ISchemaReader
         }
     }
 
-    private static void ReadRoutines(SmoCollectionBase collection, Dictionary<string, RoutineModel> dest,
+    private static void ReadRoutines(System.Collections.ICollection collection, Dictionary<string, RoutineModel> dest,
         HashSet<string> exclude, ScriptingOptions opts)
     {
         foreach (SqlSmoObject o in collection)
