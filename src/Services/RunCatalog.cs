@@ -109,7 +109,7 @@ public static class RunCatalog
 
             // Report (HTML) for counts + source/target instances.
             string? htmlPath = Directory.GetFiles(folder, "SchemaCompare_*.html")
-                .OrderByDescending(f => f)
+                .OrderByDescending(f => f, StringComparer.Ordinal)
                 .FirstOrDefault();
             // With no report, html is empty, so counts stay 0 and instances come from the folder
             // name.
