@@ -1,4 +1,6 @@
 using VelreRo.SchemaCompare.Engine;
+using VelreRo.SchemaCompare.Engine.Abstractions;
+using VelreRo.SchemaCompare.Engine.Core.Differences;
 using VelreRo.SchemaCompare.Models;
 using VelreRo.SchemaCompare.Services;
 
@@ -6,21 +8,25 @@ namespace VelreRo.SchemaCompare.Tests;
 
 public class CompareServiceTests
 {
-    [Fact]
-    public async Task Compare_writes_scripts_manifest_plan_and_reports()
+    private static TestProvider Provider(params string[] targets)
     {
         var provider = new TestProvider();
         provider.Databases["SalesDev"] = TestProvider.Source();
-        provider.Databases["SalesProd"] = TestProvider.Target();
+        foreach (var t in targets)
+            provider.Databases[t] = TestProvider.Target(t);
+        return provider;
+    }
+
+    [Fact]
+    public async Task Compare_writes_scripts_manifest_plan_and_reports()
+    {
+        var provider = Provider("SalesProd");
         var output = TestProvider.NewFolder();
 
-        var result = await new CompareService(provider).RunAsync(
-            TestProvider.Connection("SalesDev"), TestProvider.Connection("SalesProd"), CompareMode.OneToOne,
-            new[] { "SalesProd" }, null, new CompareOptions { OutputPath = output }, null, CancellationToken.None);
+        var result = await provider.RunAsync(CompareMode.OneToOne, new[] { "SalesProd" }, null, new CompareOptions { OutputPath = output });
 
         Assert.True(result.Success, result.Error + result.Log);
-        var run = result.RunFolder!;
-        var files = Directory.GetFiles(run).Select(Path.GetFileName).ToList();
+        var files = Directory.GetFiles(result.RunFolder!).Select(Path.GetFileName).ToList();
         Assert.Equal(4, files.Count(f => f!.StartsWith("auto_")));
         Assert.Contains("_manifest.csv", files);
         Assert.Contains("_trusted_deploy_plan.json", files);
@@ -29,9 +35,160 @@ public class CompareServiceTests
         var summary = Assert.Single(result.Summaries);
         Assert.Equal(4, summary.DifferenceCount);
         Assert.Equal(4, summary.AutoScripts);
+        Assert.Equal(0, summary.ManualScripts);
 
         var listed = Assert.Single(RunCatalog.ListRuns(output));
         Assert.Equal(3, listed.AddedCount);
         Assert.Equal(1, listed.ChangedCount);
+    }
+
+    [Theory]
+    [InlineData("targets.txt", "SalesProd\n# comment\nSalesQa\n")]
+    [InlineData("targets.json", "[\"SalesProd\", \"SalesQa\"]")]
+    public async Task Destination_list_gives_one_subfolder_per_target(string fileName, string content)
+    {
+        var provider = Provider("SalesProd", "SalesQa");
+        var output = TestProvider.NewFolder();
+        var list = Path.Combine(output, fileName);
+        File.WriteAllText(list, content);
+
+        var result = await provider.RunAsync(CompareMode.OneToMany, new[] { "Ignored" }, list, new CompareOptions { OutputPath = output });
+
+        Assert.True(result.Success, result.Error + result.Log);
+        Assert.Equal(new[] { "SalesProd", "SalesQa" }, result.TargetDatabasesCompared);
+        Assert.True(Directory.Exists(Path.Combine(result.RunFolder!, "SalesProd")));
+        Assert.True(Directory.Exists(Path.Combine(result.RunFolder!, "SalesQa")));
+        Assert.True(File.Exists(Path.Combine(result.RunFolder!, "_README_MULTI_DB_INDEX.txt")));
+    }
+
+    [Fact]
+    public async Task Empty_destination_list_fails_the_run()
+    {
+        var output = TestProvider.NewFolder();
+        var list = Path.Combine(output, "targets.txt");
+        File.WriteAllText(list, "  \n");
+
+        var result = await Provider("SalesProd").RunAsync(CompareMode.OneToMany, null, list, new CompareOptions { OutputPath = output });
+
+        Assert.False(result.Success);
+        Assert.Contains("Target database list file is empty", result.Error);
+    }
+
+    [Fact]
+    public async Task Apply_during_compare_hands_verified_scripts_in_order_and_records_history()
+    {
+        var provider = Provider("SalesProd");
+        var options = new CompareOptions { OutputPath = TestProvider.NewFolder(), Apply = true, BackupBeforeDeploy = true, BackupDirectory = "/var/backups" };
+
+        var result = await provider.RunAsync(CompareMode.OneToOne, new[] { "SalesProd" }, null, options);
+
+        Assert.True(result.Success, result.Error + result.Log);
+        var (database, scripts) = Assert.Single(provider.Applied);
+        Assert.Equal("SalesProd", database);
+        Assert.Equal(scripts.OrderBy(s => s.Order).Select(s => s.FileName), scripts.Select(s => s.FileName));
+        Assert.All(scripts, s => Assert.Equal(File.ReadAllText(s.FilePath), s.VerifiedSql));
+        Assert.Equal("Applied", result.Summaries[0].ApplyStatus);
+        Assert.True(File.Exists(Path.Combine(result.RunFolder!, "_deploy_report.csv")));
+        Assert.Single(Directory.GetFiles(Path.Combine(result.RunFolder!, "history"), "deploy_*.json"));
+    }
+
+    [Fact]
+    public async Task Failed_backup_blocks_apply()
+    {
+        var provider = Provider("SalesProd");
+        provider.BackupResult = DatabaseBackupResult.Fail("disk full");
+        var options = new CompareOptions { OutputPath = TestProvider.NewFolder(), Apply = true, BackupBeforeDeploy = true, BackupDirectory = "/var/backups" };
+
+        var result = await provider.RunAsync(CompareMode.OneToOne, new[] { "SalesProd" }, null, options);
+
+        Assert.Empty(provider.Applied);
+        var summary = Assert.Single(result.Summaries);
+        Assert.Equal("BackupFailed", summary.ApplyStatus);
+        Assert.Equal("disk full", Assert.Single(summary.FailedScripts).Error);
+    }
+
+    [Fact]
+    public async Task Confirmed_apply_runs_only_the_selected_destination()
+    {
+        var provider = Provider("SalesProd", "SalesQa");
+        var options = new CompareOptions { OutputPath = TestProvider.NewFolder() };
+        var result = await provider.RunAsync(CompareMode.OneToMany, new[] { "SalesProd", "SalesQa" }, null, options);
+        Assert.True(result.Success, result.Error + result.Log);
+
+        var deploy = DeployScriptBuilder.Build(result.RunFolder!);
+        var qaFiles = deploy.Databases.Single(d => d.Database == "SalesQa").AutoFiles.Select(f => f.FullPath);
+        await new CompareService(provider).ApplyConfirmedAsync(TestProvider.Connection("SalesDev"), TestProvider.Connection("SalesProd"),
+            result, deploy.FilterAutoFiles(qaFiles), options, null, CancellationToken.None);
+
+        var (database, scripts) = Assert.Single(provider.Applied);
+        Assert.Equal("SalesQa", database);
+        Assert.Equal(4, scripts.Count);
+        Assert.Equal("Skipped", result.Summaries.Single(s => s.TargetDatabase == "SalesProd").ApplyStatus);
+        Assert.Equal("Applied", result.Summaries.Single(s => s.TargetDatabase == "SalesQa").ApplyStatus);
+    }
+
+    [Fact]
+    public async Task Confirmed_apply_refuses_a_script_edited_after_compare()
+    {
+        var provider = Provider("SalesProd");
+        var options = new CompareOptions { OutputPath = TestProvider.NewFolder() };
+        var result = await provider.RunAsync(CompareMode.OneToOne, new[] { "SalesProd" }, null, options);
+        var script = Directory.GetFiles(result.RunFolder!, "auto_*view.sql").First();
+        File.AppendAllText(script, "\r\n-- edited\r\n");
+
+        var ex = await Assert.ThrowsAsync<InvalidOperationException>(() => new CompareService(provider).ApplyConfirmedAsync(
+            TestProvider.Connection("SalesDev"), TestProvider.Connection("SalesProd"), result,
+            DeployScriptBuilder.Build(result.RunFolder!), options, null, CancellationToken.None));
+
+        Assert.Contains("Hashes do not match", ex.Message);
+        Assert.Empty(provider.Applied);
+    }
+
+    [Fact]
+    public async Task Rollback_of_a_created_view_drops_it()
+    {
+        var provider = new TestProvider();
+        var record = new DeployHistoryRecord { TargetDatabase = "SalesProd" };
+        record.Actions.Add(new DeployHistoryAction { Order = 1, Object = "[dbo].[vOrders]", Purpose = "view", Applied = true });
+
+        var outcome = await new CompareService(provider).ApplyRollbackAsync(TestProvider.Connection("SalesProd"), "", record, null, CancellationToken.None);
+
+        Assert.Equal("Applied", outcome.ApplyStatus);
+        var (database, scripts) = Assert.Single(provider.Applied);
+        Assert.Equal("SalesProd", database);
+        Assert.Contains("DROP VIEW [dbo].[vOrders]", Assert.Single(scripts).VerifiedSql);
+    }
+
+    [Fact]
+    public async Task Rollback_with_only_manual_actions_has_nothing_to_apply()
+    {
+        var provider = new TestProvider();
+        var record = new DeployHistoryRecord { TargetDatabase = "SalesProd" };
+        record.Actions.Add(new DeployHistoryAction { Order = 1, Object = "[dbo].[Orders]", Purpose = "table_create", Applied = true });
+
+        var outcome = await new CompareService(provider).ApplyRollbackAsync(TestProvider.Connection("SalesProd"), "SalesProd", record, null, CancellationToken.None);
+
+        Assert.Equal("NothingToApply", outcome.ApplyStatus);
+        Assert.Empty(provider.Applied);
+    }
+
+    [Fact]
+    public async Task Backup_history_gives_one_report_per_database_even_when_a_lookup_fails()
+    {
+        var provider = new TestProvider
+        {
+            BackupSets = db => db == "Broken"
+                ? throw new InvalidOperationException("msdb unreachable")
+                : new[] { new BackupSetRow { DatabaseName = db, Type = "D", BackupFinishUtc = DateTime.UtcNow.AddHours(-1), SoftwareVendorId = 4608 } }
+        };
+
+        var reports = await new CompareService(provider).GetBackupHistoryAsync(
+            TestProvider.Connection("master"), new[] { " Sales", "sales", "", "Broken" }, CancellationToken.None);
+
+        Assert.Equal(2, reports.Count);
+        Assert.Equal("Sales", reports[0].Database);
+        Assert.True(reports[0].HasSystemGeneratedFull);
+        Assert.False(reports[1].LookupSucceeded);
+        Assert.Equal("msdb unreachable", reports[1].LookupError);
     }
 }

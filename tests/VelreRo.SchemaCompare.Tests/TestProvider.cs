@@ -4,6 +4,7 @@ using VelreRo.SchemaCompare.Engine.Core.Differences;
 using VelreRo.SchemaCompare.Engine.Core.Models;
 using VelreRo.SchemaCompare.Engine.Providers.SqlServer;
 using VelreRo.SchemaCompare.Models;
+using VelreRo.SchemaCompare.Services;
 
 namespace VelreRo.SchemaCompare.Tests;
 
@@ -14,7 +15,7 @@ namespace VelreRo.SchemaCompare.Tests;
 internal sealed class TestProvider : IDbEngineProvider, ISchemaReader, IDeployService
 {
     public Dictionary<string, DatabaseModel> Databases { get; } = new(StringComparer.OrdinalIgnoreCase);
-    public List<IReadOnlyList<ManifestEntry>> Applied { get; } = new();
+    public List<(string Database, List<ManifestEntry> Scripts)> Applied { get; } = new();
     public DatabaseBackupResult? BackupResult { get; set; }
     public Func<string, IReadOnlyList<BackupSetRow>> BackupSets { get; set; } = _ => Array.Empty<BackupSetRow>();
 
@@ -26,6 +27,10 @@ internal sealed class TestProvider : IDbEngineProvider, ISchemaReader, IDeploySe
     public IDeployService DeployService => this;
     public IConnectionTester ConnectionTester => throw new NotSupportedException();
 
+    public Task<CompareResult> RunAsync(CompareMode mode, IReadOnlyList<string>? targets, string? listFile, CompareOptions options) =>
+        new CompareService(this).RunAsync(Connection("SalesDev"), Connection("SalesProd"), mode, targets, listFile,
+            options, null, CancellationToken.None);
+
     public DatabaseModel Read(ConnectionInfo info, string database, IReadOnlyList<string> excludeSchemas,
         IReadOnlyList<string> includeObjectTypes, IProgress<string>? progress, CancellationToken ct) =>
         Databases.TryGetValue(database, out var model) ? model : throw new InvalidOperationException($"Database '{database}' not found.");
@@ -36,7 +41,7 @@ internal sealed class TestProvider : IDbEngineProvider, ISchemaReader, IDeploySe
         IReadOnlyList<ManifestEntry> autoManifest, IProgress<string>? progress, CancellationToken ct,
         bool wrapInTransaction = false, bool allowNonTransactionalApply = false)
     {
-        Applied.Add(autoManifest.ToList());
+        Applied.Add((database, autoManifest.ToList()));
         return Task.FromResult(new DeployOutcome { AppliedCount = autoManifest.Count, ApplyStatus = "Applied" });
     }
 
@@ -46,6 +51,8 @@ internal sealed class TestProvider : IDbEngineProvider, ISchemaReader, IDeploySe
 
     public Task<IReadOnlyList<BackupSetRow>> ListBackupSetsAsync(ConnectionInfo target, string database, CancellationToken ct) =>
         Task.FromResult(BackupSets(database));
+
+    static TestProvider() => DeployHistoryStore.HistoryDirOverride = NewFolder();
 
     public static string NewFolder() =>
         Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "vr-tests", Guid.NewGuid().ToString("N"))).FullName;
