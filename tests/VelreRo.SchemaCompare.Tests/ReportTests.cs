@@ -1,0 +1,89 @@
+using System.IO.Compression;
+using System.Text;
+using VelreRo.SchemaCompare.Engine.Reporting;
+using VelreRo.SchemaCompare.Models;
+
+namespace VelreRo.SchemaCompare.Tests;
+
+public class ReportTests
+{
+    private static ComparisonReport Report()
+    {
+        var report = new ComparisonReport { SourceLabel = "dev", TargetLabel = "prod", SourceDatabase = "SalesDev", TargetDatabase = "SalesProd" };
+        report.Sections.Add(new ComparisonReportSection
+        {
+            Category = ComparisonReportCategories.Views,
+            MismatchedCount = 1,
+            Rows =
+            {
+                new ComparisonReportRow
+                {
+                    Category = ComparisonReportCategories.Views, ObjectType = "View", ObjectName = "[dbo].[vTotals]",
+                    Status = ComparisonMatchStatus.DefinitionMismatch,
+                    SourceValue = "CREATE VIEW [dbo].[vTotals] AS\nSELECT 2 AS Total -- new", TargetValue = "CREATE VIEW [dbo].[vTotals] AS SELECT 1 AS Total"
+                }
+            }
+        });
+        return report;
+    }
+
+    private static string Entry(string path, string name)
+    {
+        using var zip = ZipFile.OpenRead(path);
+        using var reader = new StreamReader(zip.GetEntry(name)!.Open());
+        return reader.ReadToEnd();
+    }
+
+    [Fact]
+    public void Pdf_embeds_the_logo_as_an_image_of_its_size()
+    {
+        var path = Path.Combine(TestProvider.NewFolder(), "report.pdf");
+
+        ComparisonReportPdfWriter.Write(Report(), path);
+
+        var pdf = Encoding.Latin1.GetString(File.ReadAllBytes(path));
+        Assert.Contains("/Subtype /Image /Width 96 /Height 32 /ColorSpace /DeviceRGB", pdf);
+    }
+
+    [Fact]
+    public void Png_decoder_refuses_other_bit_depths_and_interlacing()
+    {
+        var png = ReportBrandAssets.LoadLogoPng()!;
+        Assert.True(ReportPng.TryDecodeRgb(png, out var w, out var h, out var rgb));
+        Assert.Equal(96 * 32 * 3, rgb!.Length);
+
+        // IHDR data starts at byte 16: width, height, bit depth (24), colour type, compression, filter, interlace (28).
+        var sixteenBit = (byte[])png.Clone();
+        sixteenBit[24] = 16;
+        var interlaced = (byte[])png.Clone();
+        interlaced[28] = 1;
+        Assert.False(ReportPng.TryDecodeRgb(sixteenBit, out _, out _, out _));
+        Assert.False(ReportPng.TryDecodeRgb(interlaced, out _, out _, out _));
+        Assert.False(ReportPng.TryDecodeRgb(new byte[] { 1, 2, 3 }, out _, out _, out _));
+    }
+
+    [Theory]
+    [InlineData(ComparisonReportFormat.Docx, "word/document.xml")]
+    [InlineData(ComparisonReportFormat.Excel, "xl/worksheets/sheet1.xml")]
+    public void Office_formats_are_packages_whose_main_part_names_the_object(ComparisonReportFormat format, string mainPart)
+    {
+        var path = Path.Combine(TestProvider.NewFolder(), "report." + format);
+
+        ComparisonReportWriter.Write(Report(), format, path);
+
+        Assert.Contains("[dbo].[vTotals]", Entry(path, mainPart));
+        Assert.Contains(mainPart, Entry(path, "[Content_Types].xml"));
+    }
+
+    [Theory]
+    [InlineData(ComparisonReportFormat.Html, "<!DOCTYPE html>")]
+    [InlineData(ComparisonReportFormat.Pdf, "%PDF")]
+    public void Format_picks_the_html_and_pdf_writers(ComparisonReportFormat format, string start)
+    {
+        var path = Path.Combine(TestProvider.NewFolder(), "report." + format);
+
+        ComparisonReportWriter.Write(Report(), format, path);
+
+        Assert.StartsWith(start, File.ReadAllText(path, Encoding.Latin1));
+    }
+}
