@@ -31,18 +31,10 @@ public static class ComparisonReportDocxWriter
             + $"<w:document xmlns:w=\"{W}\"><w:body>{body}</w:body></w:document>";
         OpenXmlPackageWriter.Write(path, new Dictionary<string, string>
         {
-            ["[Content_Types].xml"] = "<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>"
-                + "<Types xmlns=\"http://schemas.openxmlformats.org/package/2006/content-types\">"
-                + "<Default Extension=\"rels\" ContentType=\"application/vnd.openxmlformats-package.relationships+xml\"/>"
-                + "<Default Extension=\"xml\" ContentType=\"application/xml\"/>"
-                + "<Override PartName=\"/word/document.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.wordprocessingml.document.main+xml\"/>"
-                + "</Types>",
-            ["_rels/.rels"] = "<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>"
-                + "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\">"
-                + "<Relationship Id=\"rId1\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/officeDocument\" Target=\"word/document.xml\"/>"
-                + "</Relationships>",
-            ["word/_rels/document.xml.rels"] = "<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>"
-                + "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"/>",
+            ["[Content_Types].xml"] = OpenXmlPackageWriter.ContentTypes(
+                ("/word/document.xml", "application/vnd.openxmlformats-officedocument.wordprocessingml.document.main+xml")),
+            ["_rels/.rels"] = OpenXmlPackageWriter.Relationships(("officeDocument", "word/document.xml")),
+            ["word/_rels/document.xml.rels"] = OpenXmlPackageWriter.Relationships(),
             ["word/document.xml"] = document
         });
         return path;

@@ -27,6 +27,23 @@ internal static class OpenXmlPackageWriter
         }
     }
 
+    /// <summary>[Content_Types].xml with the rels and xml defaults and one override per part.</summary>
+    public static string ContentTypes(params (string PartName, string ContentType)[] overrides) =>
+        "<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>"
+        + "<Types xmlns=\"http://schemas.openxmlformats.org/package/2006/content-types\">"
+        + "<Default Extension=\"rels\" ContentType=\"application/vnd.openxmlformats-package.relationships+xml\"/>"
+        + "<Default Extension=\"xml\" ContentType=\"application/xml\"/>"
+        + string.Concat(overrides.Select(o => $"<Override PartName=\"{o.PartName}\" ContentType=\"{o.ContentType}\"/>"))
+        + "</Types>";
+
+    /// <summary>A relationships part; each relationship type is relative to the officeDocument namespace.</summary>
+    public static string Relationships(params (string Type, string Target)[] relationships) =>
+        "<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>"
+        + "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\">"
+        + string.Concat(relationships.Select((r, i) =>
+            $"<Relationship Id=\"rId{i + 1}\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/{r.Type}\" Target=\"{r.Target}\"/>"))
+        + "</Relationships>";
+
     private static void WriteEntry(ZipArchive zip, string name, byte[] bytes)
     {
         // Zip entry names need forward slashes; Windows-style separators would produce part names
