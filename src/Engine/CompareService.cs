@@ -216,6 +216,10 @@ public sealed class CompareService
                         true);
                     dbManifest = gen.Manifest;
                     allManifest.AddRange(dbManifest);
+                    // Each database folder also gets its own manifest, which DeployScriptBuilder
+                    // and that folder's master runbook read; the combined one is written below.
+                    if (usePerDbDirs)
+                        WriteManifestCsv(Path.Combine(dbOutDir, "_manifest.csv"), dbManifest, false);
                     var autoCount = dbManifest.Count(m => m.Mode.Equals("Auto", StringComparison.OrdinalIgnoreCase));
                     var manCount = dbManifest.Count(m => m.Mode.Equals("Manual", StringComparison.OrdinalIgnoreCase));
                     Log($"  Wrote {dbManifest.Count} script(s): {autoCount} auto_, {manCount} manual_  -> {dbOutDir}");

@@ -128,6 +128,30 @@ public class CompareServiceTests
     }
 
     [Fact]
+    public async Task Confirmed_apply_of_a_list_run_records_objects_for_rollback()
+    {
+        var provider = Provider("SalesProd", "SalesQa");
+        var output = TestProvider.NewFolder();
+        var list = Path.Combine(output, "targets.txt");
+        File.WriteAllText(list, "SalesProd\nSalesQa\n");
+        var options = new CompareOptions { OutputPath = output, ProjectName = Guid.NewGuid().ToString("N") };
+        var result = await provider.RunAsync(CompareMode.OneToMany, null, list, options);
+        Assert.True(result.Success, result.Error + result.Log);
+
+        var deploy = DeployScriptBuilder.Build(result.RunFolder!);
+        var autoFiles = deploy.Databases.SelectMany(d => d.AutoFiles).ToList();
+        Assert.Equal(8, autoFiles.Count);
+        Assert.All(autoFiles, f => Assert.False(string.IsNullOrEmpty(f.Purpose) || string.IsNullOrEmpty(f.ObjectName), f.FileName));
+
+        await new CompareService(provider).ApplyConfirmedAsync(TestProvider.Connection("SalesDev"), TestProvider.Connection("SalesProd"),
+            result, deploy, options, null, CancellationToken.None);
+
+        var record = Assert.Single(DeployHistoryStore.ListForTarget(options.ProjectName, "testsrv", "SalesQa"));
+        var statement = Assert.Single(RollbackPlan.Build(record).Statements, s => s.Object == "[dbo].[vOrders]");
+        Assert.Contains("DROP VIEW [dbo].[vOrders]", statement.Sql);
+    }
+
+    [Fact]
     public async Task Confirmed_apply_refuses_a_script_edited_after_compare()
     {
         var provider = Provider("SalesProd");
