@@ -42,6 +42,21 @@ public class CompareServiceTests
         Assert.Equal(1, listed.ChangedCount);
     }
 
+    [Fact]
+    public async Task Deleting_a_run_removes_only_schema_sync_folders()
+    {
+        var output = TestProvider.NewFolder();
+        var result = await Provider("SalesProd").RunAsync(CompareMode.OneToOne, new[] { "SalesProd" }, null, new CompareOptions { OutputPath = output });
+        var other = Directory.CreateDirectory(Path.Combine(output, "Keep")).FullName;
+
+        Assert.Throws<InvalidOperationException>(() => RunCatalog.DeleteRun(other));
+        Assert.True(Directory.Exists(other));
+        Assert.False(RunCatalog.DeleteRun(Path.Combine(output, "SchemaSync_missing")));
+        Assert.True(RunCatalog.DeleteRun(result.RunFolder!));
+        Assert.False(Directory.Exists(result.RunFolder));
+        Assert.Empty(RunCatalog.ListRuns(output));
+    }
+
     [Theory]
     [InlineData("targets.txt", "SalesProd\n# comment\nSalesQa\n")]
     [InlineData("targets.json", "[\"SalesProd\", \"SalesQa\"]")]

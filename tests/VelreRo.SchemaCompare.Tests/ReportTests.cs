@@ -2,6 +2,7 @@ using System.IO.Compression;
 using System.Text;
 using VelreRo.SchemaCompare.Engine.Reporting;
 using VelreRo.SchemaCompare.Models;
+using VelreRo.SchemaCompare.Services;
 
 namespace VelreRo.SchemaCompare.Tests;
 
@@ -85,5 +86,23 @@ public class ReportTests
         ComparisonReportWriter.Write(Report(), format, path);
 
         Assert.StartsWith(start, File.ReadAllText(path, Encoding.Latin1));
+    }
+
+    [Fact]
+    public void Text_diff_gives_one_hunk_for_a_changed_and_an_added_line_and_none_for_equal_texts()
+    {
+        const string before = "CREATE VIEW [dbo].[vTotals]\nAS\nSELECT 1 AS Total\nFROM dbo.Orders";
+        const string after = "CREATE VIEW [dbo].[vTotals]\nAS\nSELECT 2 AS Total\nFROM dbo.Orders\nWHERE Id > 0";
+
+        var hunk = Assert.Single(TextDiff.Compare(before, after));
+        var unified = TextDiff.ToUnified(new[] { hunk }, "prod", "dev");
+
+        Assert.Contains("@@ -1,4 +1,5 @@", unified);
+        Assert.Contains("-SELECT 1 AS Total", unified);
+        Assert.Contains("+SELECT 2 AS Total", unified);
+        Assert.Contains("+WHERE Id > 0", unified);
+        Assert.Empty(TextDiff.Compare(before, before));
+        Assert.Empty(TextDiff.Compare(before, before.Replace("SELECT 1", "SELECT   1") + "  \n", ignoreWhitespace: true));
+        Assert.NotEmpty(TextDiff.Compare(before, before.Replace("SELECT 1", "SELECT   1")));
     }
 }
