@@ -52,13 +52,13 @@ public sealed class CompareService
         {
             ct.ThrowIfCancellationRequested();
             // A failed lookup for one database does not stop the loop. That database still gets a
-            // report, evaluated with no rows and the error message.
+            // report, evaluated with no rows and the error message. Cancellation is passed on.
             try
             {
                 var rows = await _provider.DeployService.ListBackupSetsAsync(target, db, ct).ConfigureAwait(false);
                 reports.Add(BackupHistoryAdvisor.Evaluate(db, rows, null));
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
             {
                 AppLogger.Error(ex, $"backupset lookup [{db}]");
                 reports.Add(BackupHistoryAdvisor.Evaluate(db,

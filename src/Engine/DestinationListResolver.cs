@@ -141,7 +141,7 @@ public static class DestinationListResolver
                         continue;
                     }
 
-                    var dash = Regex.Match(trimmed, @"^\-\s+(.+)$");
+                    var dash = Regex.Match(trimmed, @"^\s*\-\s+(.+)$");
                     if (dash.Success)
                     {
                         // Once any destination key has been seen, dashes only count while inside

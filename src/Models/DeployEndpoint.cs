@@ -25,7 +25,7 @@ public sealed class DeployEndpoint
 
     public bool Matches(ConnectionInfo info, string? databaseOverride = null)
     {
-        var db = string.IsNullOrWhiteSpace(databaseOverride) ? info.Database : databaseOverride;
+        var db = string.IsNullOrWhiteSpace(databaseOverride) ? info.Database : databaseOverride.Trim();
         return MatchesServer(info) && string.Equals(Database, db ?? "", StringComparison.OrdinalIgnoreCase);
     }
 }

@@ -8,8 +8,9 @@ namespace VelreRo.SchemaCompare.Services;
 /// </summary>
 public static class AutoScriptSafety
 {
+    // An ON DELETE / ON UPDATE referential action of a foreign key is DDL, not DML.
     private static readonly Regex Forbidden = new(
-        @"\b(INSERT|UPDATE|DELETE|MERGE|TRUNCATE|BULK|OPENROWSET|OPENDATASOURCE)\b",
+        @"(?<!\bON\s+)\b(INSERT|UPDATE|DELETE|MERGE|TRUNCATE|BULK|OPENROWSET|OPENDATASOURCE)\b",
         RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
     private static readonly Regex ModuleHead = new(

@@ -76,6 +76,21 @@ public static class DependencyResolver
                 }
             }
 
+            // A file whose predecessor file is blocked is blocked too, through chains of any
+            // length, so nothing is planned after a predecessor that will not run.
+            var blockedFiles = new HashSet<DeployAutoFile>(FileComparer.Instance);
+            for (var grew = true; grew;)
+            {
+                grew = false;
+                foreach (var file in closure.Where(f => !blockedFiles.Contains(f)).ToList())
+                {
+                    if (blocked.Contains(ObjectKey(file))
+                        || NeededObjectKeys(db, new HashSet<DeployAutoFile>(new[] { file }, FileComparer.Instance), sourceModel).Any(blocked.Contains)
+                        || Predecessors(db, file, sourceModel).Any(blockedFiles.Contains))
+                        grew |= blockedFiles.Add(file);
+                }
+            }
+
             // Every auto file ends up in exactly one list: WillRun, BlockedManual or Skipped.
             foreach (var file in all.OrderBy(x => x.Order).ThenBy(x => x.FileName, StringComparer.OrdinalIgnoreCase))
             {
@@ -87,9 +102,10 @@ public static class DependencyResolver
                 }
 
                 // Each file's own needs are checked, so a file is blocked only if it depends on a
-                // blocked object itself, not just because some other file in the closure does.
+                // blocked object or predecessor itself, not just because some other file in the
+                // closure does.
                 var needs = NeededObjectKeys(db, new HashSet<DeployAutoFile>(new[] { file }, FileComparer.Instance), sourceModel);
-                if (blocked.Contains(ObjectKey(file)) || needs.Any(blocked.Contains))
+                if (blocked.Contains(ObjectKey(file)) || needs.Any(blocked.Contains) || blockedFiles.Contains(file))
                 {
                     plan.BlockedManual.Add(new DeployPlanItem
                     {

@@ -91,7 +91,7 @@ public static class RollbackScriptBuilder
     private static bool IsModulePurpose(string p) => p is "view" or "stored_procedure" or "function" or "db_trigger" or "trigger";
 
     /// <summary>
-    /// Each DROP is guarded by OBJECT_ID, so rerunning it when the object is already gone does
+    /// Each DROP is guarded by OBJECT_ID or sys.triggers, so rerunning it when the object is already gone does
     /// nothing. Unlisted purposes return null.
     /// </summary>
     private static string? DropSql(string purpose, string objectDisplay)
@@ -104,7 +104,9 @@ public static class RollbackScriptBuilder
             "function" => $"IF OBJECT_ID({SqlLiteral.NString(q)}) IS NOT NULL{Environment.NewLine}    DROP FUNCTION {q};",
             "synonym" => $"IF OBJECT_ID({SqlLiteral.NString(q)}) IS NOT NULL{Environment.NewLine}    DROP SYNONYM {q};",
             "sequence" => $"IF OBJECT_ID({SqlLiteral.NString(q)}) IS NOT NULL{Environment.NewLine}    DROP SEQUENCE {q};",
-            "trigger" or "db_trigger" => $"IF OBJECT_ID({SqlLiteral.NString(q)}) IS NOT NULL{Environment.NewLine}    DROP TRIGGER {q};",
+            "trigger" => $"IF OBJECT_ID({SqlLiteral.NString(q)}) IS NOT NULL{Environment.NewLine}    DROP TRIGGER {q};",
+            // A database trigger has no OBJECT_ID and is dropped in database scope.
+            "db_trigger" => $"IF EXISTS (SELECT 1 FROM sys.triggers WHERE name = {SqlLiteral.NString(NamedObjectModel.UnquoteIdent(q))} AND parent_class = 0){Environment.NewLine}    DROP TRIGGER {q} ON DATABASE;",
             _ => null,
         };
     }
@@ -118,8 +120,8 @@ public static class RollbackScriptBuilder
     }
 
     /// <summary>
-    /// Rewrites a leading CREATE of a module to CREATE OR ALTER so it runs whether or not the
-    /// object exists; other DDL is returned trimmed.
+    /// Rewrites a leading CREATE of a module, after any comment header, to CREATE OR ALTER so it
+    /// runs whether or not the object exists; other DDL is returned trimmed.
     /// </summary>
     internal static string ToCreateOrAlter(string ddl)
     {
@@ -128,17 +130,18 @@ public static class RollbackScriptBuilder
             return t;
         return Regex.Replace(
             t,
-            @"^\s*CREATE\s+(PROCEDURE|PROC|VIEW|FUNCTION|TRIGGER)\b",
-            "CREATE OR ALTER $1",
-            RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+            @"^((?:\s*(?:--[^\r\n]*|/\*.*?\*/))*\s*)CREATE\s+(PROCEDURE|PROC|VIEW|FUNCTION|TRIGGER)\b",
+            "${1}CREATE OR ALTER $2",
+            RegexOptions.IgnoreCase | RegexOptions.CultureInvariant | RegexOptions.Singleline);
     }
 
     /// <summary>
-    /// The header lines begin with SET, which LeadingKeyword skips, so the guard checks the
-    /// statement below them.
+    /// The header SETs form their own batch, because CREATE OR ALTER of a module must be first in
+    /// its batch; LeadingKeyword skips SET lines, so the guard checks the statement below them.
     /// </summary>
     private static string Wrap(string body) =>
         "SET ANSI_NULLS ON;" + Environment.NewLine +
         "SET QUOTED_IDENTIFIER ON;" + Environment.NewLine +
-        "SET NOCOUNT ON;" + Environment.NewLine + body.Trim();
+        "SET NOCOUNT ON;" + Environment.NewLine +
+        "GO" + Environment.NewLine + body.Trim();
 }

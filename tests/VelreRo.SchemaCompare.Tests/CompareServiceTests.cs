@@ -60,6 +60,7 @@ public class CompareServiceTests
     [Theory]
     [InlineData("targets.txt", "SalesProd\n# comment\nSalesQa\n")]
     [InlineData("targets.json", "[\"SalesProd\", \"SalesQa\"]")]
+    [InlineData("targets.yml", "DestinationDatabases:\n  - SalesProd\n  - SalesQa\nOther:\n  - SalesDev\n")]
     public async Task Destination_list_gives_one_subfolder_per_target(string fileName, string content)
     {
         var provider = Provider("SalesProd", "SalesQa");

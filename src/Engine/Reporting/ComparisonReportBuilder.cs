@@ -103,8 +103,8 @@ public static class ComparisonReportBuilder
     private static ComparisonReportSection MergeSection(string category, List<ComparisonReport> parts)
     {
         var sections = parts.SelectMany(p => p.Sections.Where(s => s.Category == category)).ToList();
-        // Rows from all parts are deduplicated by category, type, name and status, so the same
-        // object reported by two parts is counted once. MatchedCount is summed rather than
+        // Rows from all parts are deduplicated by database, category, type, name and status, so the
+        // same object of one database reported by two parts is counted once. MatchedCount is summed rather than
         // deduplicated, so a matched object seen in several parts counts once per part.
         var rows = Dedupe(sections.SelectMany(s => s.Rows));
         return new ComparisonReportSection
@@ -192,12 +192,12 @@ public static class ComparisonReportBuilder
     }
 
     /// <summary>
-    /// The key joins the fields with "|", so two names that differ only in case collapse into one
-    /// row. The first row of each group wins, and the result is sorted by object name.
+    /// The key joins the database and the other fields with "|", so two names of one database that
+    /// differ only in case collapse into one row, while rows of different databases stay apart. The first row of each group wins, and the result is sorted by object name.
     /// </summary>
     private static List<ComparisonReportRow> Dedupe(IEnumerable<ComparisonReportRow> rows) =>
         rows
-            .GroupBy(r => $"{r.Category}|{r.ObjectType}|{r.ObjectName}|{r.Status}", StringComparer.OrdinalIgnoreCase)
+            .GroupBy(r => $"{r.Database}|{r.Category}|{r.ObjectType}|{r.ObjectName}|{r.Status}", StringComparer.OrdinalIgnoreCase)
             .Select(g => g.First())
             .OrderBy(r => r.ObjectName, StringComparer.OrdinalIgnoreCase)
             .ToList();

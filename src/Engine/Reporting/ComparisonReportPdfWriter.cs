@@ -95,7 +95,7 @@ public static class ComparisonReportPdfWriter
                 new[] { "Extra in target", report.Summary.ExtraInTargetCount.ToString(CultureInfo.InvariantCulture) },
                 new[] { "Definition mismatch", report.Summary.DefinitionMismatchCount.ToString(CultureInfo.InvariantCulture) },
             },
-            new[] { Fill.Match, Fill.Miss, Fill.Diff, Fill.Extra, Fill.Diff });
+            new[] { Fill.Match, Fill.Miss, Fill.Miss, Fill.Extra, Fill.Diff });
         y -= Line;
 
         Need(24);

@@ -79,9 +79,9 @@ public static class CompatibilityMarkdownWriter
             }
         }
 
-        // A bare file name has no directory part, so "." is used and the current directory is
-        // created as a no-op.
-        Directory.CreateDirectory(Path.GetDirectoryName(path) ?? ".");
+        // The folder is taken from the full path, so a bare file name gives the current directory
+        // and its creation is a no-op.
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
         File.WriteAllText(path, sb.ToString());
         return path;
     }

@@ -54,8 +54,9 @@ public static class JsonResultWriter
             Risk = d.Risk
         }).ToList();
 
-        // This throws if the path has no directory part, just as the HTML writer does.
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        // The folder is taken from the full path, so a bare file name writes to the current
+        // directory, just as the HTML writer does.
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
         // Null Error and path fields are left out of the output, not written as null, while counts
         // and lists are always present.
         var json = JsonSerializer.Serialize(dto, new JsonSerializerOptions

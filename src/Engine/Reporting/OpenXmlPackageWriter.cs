@@ -11,7 +11,7 @@ internal static class OpenXmlPackageWriter
     public static void Write(string path, IReadOnlyDictionary<string, string> parts,
         IReadOnlyDictionary<string, byte[]>? binaryParts = null)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
         // Create mode cannot open a file that already exists, so any old package is deleted first.
         if (File.Exists(path))
             File.Delete(path);

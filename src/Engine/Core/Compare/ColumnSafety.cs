@@ -33,8 +33,10 @@ public static class ColumnSafety
         // target is. Example: varchar(100) to varchar(50) is Manual.
         if (LengthTypeRegex.IsMatch(st) && src.MaxLength != -1 && (tgt.MaxLength == -1 || src.MaxLength < tgt.MaxLength))
             return (ChangeMode.Manual, $"length shrink ({tgt.MaxLength} -> {src.MaxLength}) risks truncation");
-        // Either precision or scale shrinking is enough: decimal(10,4) to decimal(12,2) is Manual.
-        if (DecimalTypeRegex.IsMatch(st) && (src.Precision < tgt.Precision || src.Scale < tgt.Scale))
+        // Precision, scale or integer digits shrinking is enough: decimal(10,4) to decimal(12,2)
+        // and decimal(10,2) to decimal(10,4) are Manual.
+        if (DecimalTypeRegex.IsMatch(st) && (src.Precision < tgt.Precision || src.Scale < tgt.Scale
+            || src.Precision - src.Scale < tgt.Precision - tgt.Scale))
             return (ChangeMode.Manual, "precision/scale reduction risks data loss");
         return (ChangeMode.Auto, "safe in-place widening / nullability loosen");
     }

@@ -170,16 +170,23 @@ public sealed class SchemaComparer
                     changes.Add(NewChange(o.DisplayName, SafeKey(key), "cleanup_drop",
                         ChangeMode.Manual,
                         $"Drop table {o.DisplayName} (target-only)",
-                        $"IF OBJECT_ID({SqlLiteral.NString(o.DisplayName)}, N'U') IS NOT NULL\r\n    DROP TABLE {o.DisplayName};",
+                        _generateSyncScript ? $"IF OBJECT_ID({SqlLiteral.NString(o.DisplayName)}, N'U') IS NOT NULL\r\n    DROP TABLE {o.DisplayName};" : "",
                         "Dropping a table permanently destroys its data. Confirm it is obsolete and backed up."));
                 else if (_includeDrops)
-                    changes.Add(NewObjectDropChange(o, type, o.DisplayName, SafeKey(key)));
+                {
+                    var drop = NewObjectDropChange(o, type, o.DisplayName, SafeKey(key));
+                    if (!_generateSyncScript)
+                        drop.Sql = "";
+                    changes.Add(drop);
+                }
             }
         }
 
         // This must run after every type has been compared, because it looks for steps from
-        // several tables in the full change list and rewrites that list in place.
-        MergePkDatatypeChanges(changes, source, target);
+        // several tables in the full change list and rewrites that list in place. Unselected and
+        // ignored tables are left out of it.
+        if (selected.Contains("Tables"))
+            MergePkDatatypeChanges(changes, source, target, IsIgnored);
 
         // The PK merge builds SQL no matter what, so when sync scripts are disabled its output is
         // cleared here. The merge has to run first so that the absorbed steps are removed either
@@ -621,7 +628,8 @@ public sealed class SchemaComparer
     }
 
     /// <summary>PK datatype cascade merge.</summary>
-    public static void MergePkDatatypeChanges(List<SchemaChangeRecord> changes, DatabaseModel srcDb, DatabaseModel tgtDb)
+    public static void MergePkDatatypeChanges(List<SchemaChangeRecord> changes, DatabaseModel srcDb, DatabaseModel tgtDb,
+        Func<TableModel, bool>? isIgnored = null)
     {
         var srcTables = srcDb.Tables;
         var tgtTables = tgtDb.Tables;
@@ -629,7 +637,7 @@ public sealed class SchemaComparer
 
         foreach (var (tk, tbl) in srcTables)
         {
-            if (!tgtTables.TryGetValue(tk, out var tgtTbl))
+            if (!tgtTables.TryGetValue(tk, out var tgtTbl) || isIgnored?.Invoke(tbl) == true)
                 continue;
 
             // The target's primary-key columns take precedence. The source's are used only when
@@ -901,9 +909,11 @@ public sealed class SchemaComparer
             foreach (var plan in childPlans)
             {
                 // The source FK definition takes precedence, so after the rebuild the child
-                // references match the source. Only a plan with no FK on either side is skipped.
+                // references match the source. A plan with no FK on either side is skipped, and
+                // so is a target-only FK whose drop was requested.
                 var fk = plan.SrcFk ?? plan.TgtFk;
-                if (fk == null)
+                if (fk == null || (plan.SrcFk == null && changes.Any(c => c.ObjectKeySafe == SafeKey(plan.ChildKey)
+                        && c.Summary == $"Drop FK [{plan.FkName}] (target-only)")))
                     continue;
                 seq.Add("-- FK [" + plan.FkName + "] on " + plan.ChildDisp);
                 seq.Add($"IF NOT EXISTS (SELECT 1 FROM sys.foreign_keys WHERE name = {SqlLiteral.NString(plan.FkName)} AND parent_object_id = OBJECT_ID({SqlLiteral.NString(plan.ChildDisp)}))");
@@ -929,12 +939,17 @@ public sealed class SchemaComparer
                 var ch = changes[i];
                 var osKey = ch.ObjectKeySafe;
 
-                // Only ALTER COLUMN steps on the parent's own PK columns are absorbed. Changes to
+                // Only ALTER COLUMN steps on the parent's own PK columns are absorbed, and not those
+                // that also carry an identity change the merged script does not make. Changes to
                 // other columns on the same table stay as separate steps.
                 if (osKey == pkSafe && ch.Category == "column_update")
                 {
                     var alteredCol = GetAlterColumnNameFromSummary(ch.Summary);
-                    if (alteredCol != null && pkColsForIndexes.Contains(alteredCol))
+                    var srcId = srcParent.Columns.FirstOrDefault(c => c.Name.Equals(alteredCol, StringComparison.OrdinalIgnoreCase));
+                    var tgtId = tgtParent.Columns.FirstOrDefault(c => c.Name.Equals(alteredCol, StringComparison.OrdinalIgnoreCase));
+                    var identityChanged = srcId != null && tgtId != null && (srcId.Identity || tgtId.Identity) &&
+                        (srcId.Identity != tgtId.Identity || srcId.IdentitySeed != tgtId.IdentitySeed || srcId.IdentityIncrement != tgtId.IdentityIncrement);
+                    if (alteredCol != null && pkColsForIndexes.Contains(alteredCol) && !identityChanged)
                     {
                         completedIndices.Add(i);
                         continue;

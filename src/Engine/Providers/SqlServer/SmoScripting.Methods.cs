@@ -146,9 +146,8 @@ public static class SmoScripting
                     indexGroups.Add(currentIndex);
                     continue;
                 }
-                // leading: erste Body-Zeile
-                if (state == "leading")
-                    state = "body";
+                // The first other line starts the body; after SETs inside the body it returns there.
+                state = "body";
             }
 
             if (state == "body")
@@ -234,8 +233,8 @@ public static class SmoScripting
     private static string SplitTriggerTrailingBatches(
         string bodyText, List<string> trailingBatches)
     {
-        // Once the first ENABLE/DISABLE or EXEC line appears, every remaining line goes to the
-        // tail; none goes back into the kept body.
+        // Once the first ENABLE/DISABLE or trigger-order/extended-property EXEC line appears,
+        // every remaining line goes to the tail; none goes back into the kept body.
         var lines = Regex.Split(bodyText, "\\r?\\n");
         var kept = new List<string>();
         var seenState = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -297,8 +296,11 @@ public static class SmoScripting
         return string.Join("\n", kept).Trim();
     }
 
+    // An EXEC in the trigger body stays there; only the trigger-order and extended-property calls
+    // that the scripter writes after the trigger start the tail.
     private static bool IsTriggerPostStatement(string trimmed)
-        => IsEnableOrDisableTrigger(trimmed) || IsExecStatementStart(trimmed);
+        => IsEnableOrDisableTrigger(trimmed)
+           || Regex.IsMatch(trimmed, @"^(EXEC|EXECUTE)\s+(sys\.)?sp_(settriggerorder|addextendedproperty)\b", RegexOptions.IgnoreCase);
 
     private static bool IsEnableOrDisableTrigger(string trimmed)
         => Regex.IsMatch(trimmed, @"^(ENABLE|DISABLE)\s+TRIGGER\b", RegexOptions.IgnoreCase);

@@ -139,6 +139,7 @@ ORDER BY backup_finish_date DESC;";
             {
                 outcome.FailedScripts.Add(new DeployFailureRecord { FileName = m.FileName, Error = "Verified SQL missing; refusing to read untrusted disk." });
                 outcome.ApplyStatus = "Failed";
+                progress?.Report($"##GUI:APPLYRESULT|{database}|{outcome.ApplyStatus}|0|{outcome.FailedScripts.Count}");
                 return outcome;
             }
             try { AutoScriptSafety.GuardExecutable(m.VerifiedSql); }
@@ -146,6 +147,7 @@ ORDER BY backup_finish_date DESC;";
             {
                 outcome.FailedScripts.Add(new DeployFailureRecord { FileName = m.FileName, Error = guardEx.Message });
                 outcome.ApplyStatus = "Failed";
+                progress?.Report($"##GUI:APPLYRESULT|{database}|{outcome.ApplyStatus}|0|{outcome.FailedScripts.Count}");
                 return outcome;
             }
         }

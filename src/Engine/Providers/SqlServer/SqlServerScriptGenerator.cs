@@ -76,9 +76,10 @@ public sealed class SqlServerScriptGenerator : IScriptGenerator
             // name.
             var safeTgtDb = Regex.Replace(tgtDbName, @"[^\w.-]", "_");
             // The double underscores separate the database, object key and purpose. Two groups
-            // that differ only in mode would collide on the same name only if their prefixes
-            // matched, and the prefix comes from the mode.
-            var fileName = $"{prefix}_{safeTgtDb}__{first.ObjectKeySafe}__{purpose}.sql";
+            // that differ only in mode get different prefixes; an auto group forced to manual
+            // above gets a "__forced" suffix so it cannot overwrite the manual group's file.
+            var forced = containsDropTable && objectGroup.Key.StartsWith("Auto|", StringComparison.Ordinal) ? "__forced" : "";
+            var fileName = $"{prefix}_{safeTgtDb}__{first.ObjectKeySafe}__{purpose}{forced}.sql";
             var filePath = Path.Combine(outDir, fileName);
 
             var scriptLines = new List<string>
@@ -136,10 +137,9 @@ public sealed class SqlServerScriptGenerator : IScriptGenerator
 
             var statementLines = new List<string>();
             // Programmable objects (views, functions, procedures, triggers) must each be alone in
-            // their own batch, so in auto mode every item gets a trailing GO and there is no
-            // TRY/transaction wrapper. A manual group of the same purpose falls through to the
-            // transactional branch instead.
-            if (BatchStyle.Contains(purpose) && mode.Equals("Auto", StringComparison.OrdinalIgnoreCase))
+            // their own batch, so in either mode every item gets a trailing GO and there is no
+            // TRY/transaction wrapper.
+            if (BatchStyle.Contains(purpose))
             {
                 foreach (var it in items)
                 {
