@@ -1,6 +1,7 @@
 using VelreRo.SchemaCompare.Engine;
 using VelreRo.SchemaCompare.Engine.Abstractions;
 using VelreRo.SchemaCompare.Engine.Core.Differences;
+using VelreRo.SchemaCompare.Engine.Providers.SqlServer;
 using VelreRo.SchemaCompare.Models;
 using VelreRo.SchemaCompare.Services;
 
@@ -197,6 +198,25 @@ public class CompareServiceTests
         var (database, scripts) = Assert.Single(provider.Applied);
         Assert.Equal("SalesProd", database);
         Assert.Contains("DROP VIEW [dbo].[vOrders]", Assert.Single(scripts).VerifiedSql);
+    }
+
+    [Fact]
+    public async Task Rollback_restores_a_commented_module_first_in_its_batch_and_drops_a_database_trigger()
+    {
+        var provider = new TestProvider();
+        var record = new DeployHistoryRecord { TargetDatabase = "SalesProd" };
+        record.Actions.Add(new DeployHistoryAction { Order = 1, Object = "[dbo].[vTotals]", Purpose = "view", Applied = true, ExistedOnTarget = true,
+            PriorCreateDdl = "-- Totals for the dashboard\nCREATE VIEW [dbo].[vTotals] AS SELECT 1 AS Total" });
+        record.Actions.Add(new DeployHistoryAction { Order = 2, Object = "[trAudit]", Purpose = "db_trigger", Applied = true });
+
+        var outcome = await new CompareService(provider).ApplyRollbackAsync(TestProvider.Connection("SalesProd"), "", record, null, CancellationToken.None);
+
+        Assert.Equal("Applied", outcome.ApplyStatus);
+        var scripts = Assert.Single(provider.Applied).Scripts;
+        Assert.Contains("DROP TRIGGER [trAudit] ON DATABASE", scripts[0].VerifiedSql);
+        Assert.Contains("sys.triggers WHERE name = N'trAudit'", scripts[0].VerifiedSql);
+        var restore = SqlServerDeployService.SplitGoBatches(scripts[1].VerifiedSql!).Single(b => b.Contains("vTotals"));
+        Assert.StartsWith("CREATE OR ALTER VIEW [dbo].[vTotals]", string.Join("\n", restore.Split('\n').Where(l => !l.TrimStart().StartsWith("--"))).Trim());
     }
 
     [Fact]

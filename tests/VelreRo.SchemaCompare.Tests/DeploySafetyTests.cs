@@ -1,6 +1,7 @@
 using VelreRo.SchemaCompare.Engine.Core.Differences;
 using VelreRo.SchemaCompare.Engine.Providers.SqlServer;
 using VelreRo.SchemaCompare.Models;
+using VelreRo.SchemaCompare.Services;
 
 namespace VelreRo.SchemaCompare.Tests;
 
@@ -36,5 +37,35 @@ public class DeploySafetyTests
 
         Assert.Equal("TransactionUnavailable", outcome.ApplyStatus);
         Assert.Contains("ALTER/CREATE/DROP DATABASE cannot run in a user transaction", Assert.Single(outcome.FailedScripts).Error);
+    }
+
+    [Fact]
+    public void Referential_actions_of_a_foreign_key_are_not_taken_for_dml()
+    {
+        AutoScriptSafety.GuardExecutable("ALTER TABLE [dbo].[Lines] ADD CONSTRAINT [FK_Lines_Orders] FOREIGN KEY ([OrderId])\n" +
+            "REFERENCES [dbo].[Orders] ([Id]) ON DELETE CASCADE ON UPDATE NO ACTION;");
+        Assert.Throws<InvalidOperationException>(() => AutoScriptSafety.GuardExecutable("UPDATE dbo.Orders SET Id = 1;"));
+    }
+
+    [Fact]
+    public void File_after_a_blocked_predecessor_is_blocked_too()
+    {
+        var db = new DeployDatabaseScript { Database = "SalesProd" };
+        db.ManualFiles.Add(new DeployManualFile { FileName = "manual_SalesProd__dbo.Base__type.sql", ObjectName = "[dbo].[Base]", Purpose = "type" });
+        DeployAutoFile View(string name, string reads) => new()
+        {
+            FileName = $"auto_SalesProd__dbo.{name}__view.sql", FullPath = name, ObjectName = $"[dbo].[{name}]", Purpose = "view", Order = 120,
+            Content = $"CREATE OR ALTER VIEW [dbo].[{name}] AS SELECT * FROM [dbo].[{reads}]"
+        };
+        db.AutoFiles.Add(View("vMid", "Base"));
+        db.AutoFiles.Add(View("vTop", "vMid"));
+        var deploy = new DeployScriptResult();
+        deploy.Databases.Add(db);
+
+        var plan = DependencyResolver.Expand(null, deploy, new[] { "vTop" }, includeDependencies: true);
+
+        Assert.Empty(plan.WillRun);
+        Assert.Contains(plan.BlockedManual, i => i.ObjectName == "[dbo].[vTop]");
+        Assert.Contains(plan.BlockedManual, i => i.ObjectName == "[dbo].[vMid]");
     }
 }

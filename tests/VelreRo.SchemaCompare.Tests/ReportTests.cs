@@ -1,5 +1,6 @@
 using System.IO.Compression;
 using System.Text;
+using VelreRo.SchemaCompare.Engine.Core.Differences;
 using VelreRo.SchemaCompare.Engine.Reporting;
 using VelreRo.SchemaCompare.Models;
 using VelreRo.SchemaCompare.Services;
@@ -104,5 +105,42 @@ public class ReportTests
         Assert.Empty(TextDiff.Compare(before, before));
         Assert.Empty(TextDiff.Compare(before, before.Replace("SELECT 1", "SELECT   1") + "  \n", ignoreWhitespace: true));
         Assert.NotEmpty(TextDiff.Compare(before, before.Replace("SELECT 1", "SELECT   1")));
+    }
+
+    [Fact]
+    public void Merged_report_keeps_same_named_rows_of_different_databases_apart()
+    {
+        var target = TestProvider.Target();
+        var parts = new[]
+        {
+            ComparisonReportBuilder.Build(TestProvider.Source("SalesDev"), target, "dev", "prod"),
+            ComparisonReportBuilder.Build(TestProvider.Source("HrDev"), target, "dev", "prod")
+        };
+
+        var merged = ComparisonReportBuilder.Merge(parts, "dev", "prod");
+
+        Assert.Equal(2 * parts[0].Summary.MissingInTargetCount, merged.Summary.MissingInTargetCount);
+        Assert.Equal(2, merged.Sections.Single(s => s.Category == ComparisonReportCategories.Views).Rows.Count(r => r.ObjectName == "[dbo].[vOrders]"));
+    }
+
+    [Fact]
+    public void Writers_take_a_bare_file_name_in_the_current_directory()
+    {
+        var folder = TestProvider.NewFolder();
+        var before = Environment.CurrentDirectory;
+        Environment.CurrentDirectory = folder;
+        try
+        {
+            JsonResultWriter.Write(new CompareResult { Success = true }, "result.json");
+            HtmlReportWriter.Write(Array.Empty<SchemaDifference>(), "dev", "prod", new[] { ("SalesDev", "SalesProd") }, "differences.html");
+            CompatibilityMarkdownWriter.Write("compatibility.md", null, "dev", "prod");
+        }
+        finally
+        {
+            Environment.CurrentDirectory = before;
+        }
+
+        Assert.Equal(new[] { "compatibility.md", "differences.html", "result.json" },
+            Directory.GetFiles(folder).Select(Path.GetFileName).Order());
     }
 }
