@@ -167,7 +167,7 @@ public static class Program
                 RemainingDiffs = s.RemainingDiffs
             }).ToList()
         };
-        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         File.WriteAllText(path, JsonSerializer.Serialize(payload, JsonOptions));
     }
 

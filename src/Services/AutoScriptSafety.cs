@@ -8,9 +8,13 @@ namespace VelreRo.SchemaCompare.Services;
 /// </summary>
 public static class AutoScriptSafety
 {
-    // An ON DELETE / ON UPDATE referential action of a foreign key is DDL, not DML.
     private static readonly Regex Forbidden = new(
-        @"(?<!\bON\s+)\b(INSERT|UPDATE|DELETE|MERGE|TRUNCATE|BULK|OPENROWSET|OPENDATASOURCE)\b",
+        @"\b(INSERT|UPDATE|DELETE|MERGE|TRUNCATE|BULK|OPENROWSET|OPENDATASOURCE)\b",
+        RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant);
+
+    // An ON DELETE / ON UPDATE referential action of a foreign key is DDL, not DML.
+    private static readonly Regex ReferentialAction = new(
+        @"\bON\s+(DELETE|UPDATE)\s+(CASCADE|NO\s+ACTION|SET\s+NULL|SET\s+DEFAULT)\b",
         RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
     private static readonly Regex ModuleHead = new(
@@ -31,7 +35,7 @@ public static class AutoScriptSafety
             // a whole, even when its body contains DML, because the body is only stored, not run.
             if (ModuleHead.IsMatch(t))
                 continue;
-            if (Forbidden.IsMatch(t))
+            if (Forbidden.IsMatch(ReferentialAction.Replace(t, " ")))
                 throw new InvalidOperationException(
                     "Auto script contains user-table DML or a disallowed data statement. Refusing to apply.");
         }

@@ -134,13 +134,14 @@ public class ReportTests
             JsonResultWriter.Write(new CompareResult { Success = true }, "result.json");
             HtmlReportWriter.Write(Array.Empty<SchemaDifference>(), "dev", "prod", new[] { ("SalesDev", "SalesProd") }, "differences.html");
             CompatibilityMarkdownWriter.Write("compatibility.md", null, "dev", "prod");
+            ComparisonReportWriter.Write(Report(), ComparisonReportFormat.Docx, "report.docx");
         }
         finally
         {
             Environment.CurrentDirectory = before;
         }
 
-        Assert.Equal(new[] { "compatibility.md", "differences.html", "result.json" },
+        Assert.Equal(new[] { "compatibility.md", "differences.html", "report.docx", "result.json" },
             Directory.GetFiles(folder).Select(Path.GetFileName).Order());
     }
 }
