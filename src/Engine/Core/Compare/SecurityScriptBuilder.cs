@@ -32,7 +32,7 @@ public static class SecurityScriptBuilder
             sb.AppendLine("IF NOT EXISTS (SELECT 1 FROM sys.database_role_members rm");
             sb.AppendLine("    INNER JOIN sys.database_principals r ON r.principal_id = rm.role_principal_id");
             sb.AppendLine("    INNER JOIN sys.database_principals m ON m.principal_id = rm.member_principal_id");
-            sb.AppendLine($"    WHERE r.name = {SqlLiteral.NString(NamedObjectModel.UnquoteIdent(role))} AND m.name = {SqlLiteral.NString(name)})");
+            sb.AppendLine($"    WHERE r.name = {SqlLiteral.NString(role)} AND m.name = {SqlLiteral.NString(name)})");
             sb.AppendLine($"    ALTER ROLE {roleQuoted} ADD MEMBER {quoted};");
         }
 
@@ -69,10 +69,8 @@ public static class SecurityScriptBuilder
         var grantee = NamedObjectModel.UnquoteIdent(perm.Grantee);
         // A null permission falls back to CONNECT.
         var permissionName = (perm.Permission ?? "CONNECT").Trim();
-        // WITH_GRANT_OPTION is emitted as GRANT ... WITH GRANT OPTION; any other state than DENY,
-        // including null, as GRANT.
+        // Any state other than DENY, including null or WITH_GRANT_OPTION, is emitted as GRANT.
         var state = string.Equals(perm.State, "DENY", StringComparison.OrdinalIgnoreCase) ? "DENY" : "GRANT";
-        var withGrant = string.Equals(perm.State, "WITH_GRANT_OPTION", StringComparison.OrdinalIgnoreCase);
         var granteeQuoted = NamedObjectModel.QuoteIdent(grantee);
         // The permission name goes into the statement unquoted, so it must be a bare keyword such
         // as SELECT.
@@ -80,8 +78,8 @@ public static class SecurityScriptBuilder
             $"IF NOT EXISTS (SELECT 1 FROM sys.database_permissions p\r\n" +
             $"    INNER JOIN sys.database_principals g ON g.principal_id = p.grantee_principal_id\r\n" +
             $"    WHERE g.name = {SqlLiteral.NString(grantee)} AND p.permission_name = {SqlLiteral.NString(permissionName)}\r\n" +
-            $"      AND p.state_desc = {SqlLiteral.NString(withGrant ? "GRANT_WITH_GRANT_OPTION" : state)})\r\n" +
-            $"    {state} {permissionName} TO {granteeQuoted}{(withGrant ? " WITH GRANT OPTION" : "")};";
+            $"      AND p.state_desc = {SqlLiteral.NString(state == "DENY" ? "DENY" : "GRANT")})\r\n" +
+            $"    {state} {permissionName} TO {granteeQuoted};";
     }
 
     /// <summary>

@@ -504,8 +504,8 @@ public sealed class SqlServerSmoReader : ISchemaReader
             if (SecurityPrincipalPolicy.IsProtected(grantee)) continue;
             var perm = p.PermissionType.ToString();
             var state = p.PermissionState.ToString();
-            // SMO's "GrantWithGrant" keeps its grant option; the other states map to GRANT or DENY.
-            if (string.Equals(state, "GrantWithGrant", StringComparison.OrdinalIgnoreCase)) state = "WITH_GRANT_OPTION";
+            // SMO uses a handful of synonymous state names ("GrantWithGrant" ~ GRANT).
+            if (string.Equals(state, "GrantWithGrant", StringComparison.OrdinalIgnoreCase)) state = "GRANT";
             else if (state.StartsWith("Deny", StringComparison.OrdinalIgnoreCase)) state = "DENY";
             else state = "GRANT";
             var m = new PermissionModel
