@@ -104,8 +104,9 @@ public static class ComparisonReportBuilder
     {
         var sections = parts.SelectMany(p => p.Sections.Where(s => s.Category == category)).ToList();
         // Rows from all parts are deduplicated by database, category, type, name and status, so the
-        // same object of one database reported by two parts is counted once. MatchedCount is summed rather than
-        // deduplicated, so a matched object seen in several parts counts once per part.
+        // same object of one database reported by two parts is counted once. MatchedCount is
+        // summed rather than deduplicated, so a matched object seen in several parts counts once
+        // per part.
         var rows = Dedupe(sections.SelectMany(s => s.Rows));
         return new ComparisonReportSection
         {
@@ -193,7 +194,8 @@ public static class ComparisonReportBuilder
 
     /// <summary>
     /// The key joins the database and the other fields with "|", so two names of one database that
-    /// differ only in case collapse into one row, while rows of different databases stay apart. The first row of each group wins, and the result is sorted by object name.
+    /// differ only in case collapse into one row, while rows of different databases stay apart.
+    /// The first row of each group wins, and the result is sorted by object name.
     /// </summary>
     private static List<ComparisonReportRow> Dedupe(IEnumerable<ComparisonReportRow> rows) =>
         rows
