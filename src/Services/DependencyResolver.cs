@@ -76,19 +76,18 @@ public static class DependencyResolver
                 }
             }
 
-            // A file whose predecessor file is blocked is blocked too, through chains of any
-            // length, so nothing is planned after a predecessor that will not run.
-            var blockedFiles = new HashSet<DeployAutoFile>(FileComparer.Instance);
+            // Each file's own needs are checked, so a file is blocked only if it depends on a
+            // blocked object or predecessor file itself, not just because some other file in the
+            // closure does. Blocking follows predecessor chains of any length, so nothing is
+            // planned after a predecessor that will not run.
+            var blockedFiles = closure.Where(f => blocked.Contains(ObjectKey(f))
+                    || NeededObjectKeys(db, new HashSet<DeployAutoFile>(new[] { f }, FileComparer.Instance), sourceModel).Any(blocked.Contains))
+                .ToHashSet(FileComparer.Instance);
             for (var grew = true; grew;)
             {
-                grew = false;
-                foreach (var file in closure.Where(f => !blockedFiles.Contains(f)).ToList())
-                {
-                    if (blocked.Contains(ObjectKey(file))
-                        || NeededObjectKeys(db, new HashSet<DeployAutoFile>(new[] { file }, FileComparer.Instance), sourceModel).Any(blocked.Contains)
-                        || Predecessors(db, file, sourceModel).Any(blockedFiles.Contains))
-                        grew |= blockedFiles.Add(file);
-                }
+                var next = closure.Where(f => !blockedFiles.Contains(f) && Predecessors(db, f, sourceModel).Any(blockedFiles.Contains)).ToList();
+                blockedFiles.UnionWith(next);
+                grew = next.Count > 0;
             }
 
             // Every auto file ends up in exactly one list: WillRun, BlockedManual or Skipped.
@@ -101,11 +100,7 @@ public static class DependencyResolver
                     continue;
                 }
 
-                // Each file's own needs are checked, so a file is blocked only if it depends on a
-                // blocked object or predecessor itself, not just because some other file in the
-                // closure does.
-                var needs = NeededObjectKeys(db, new HashSet<DeployAutoFile>(new[] { file }, FileComparer.Instance), sourceModel);
-                if (blocked.Contains(ObjectKey(file)) || needs.Any(blocked.Contains) || blockedFiles.Contains(file))
+                if (blockedFiles.Contains(file))
                 {
                     plan.BlockedManual.Add(new DeployPlanItem
                     {
