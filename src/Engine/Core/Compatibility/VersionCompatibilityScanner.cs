@@ -1,5 +1,5 @@
-using System;
-using System.Collections.Generic;
+using System.Text;
+using System.Text.RegularExpressions;
 using VelreRo.SchemaCompare.Engine.Core.Models;
 
 namespace VelreRo.SchemaCompare.Engine.Core.Compatibility;
@@ -9,20 +9,20 @@ namespace VelreRo.SchemaCompare.Engine.Core.Compatibility;
 /// either once per database or once per matching source object.
 /// </summary>
 public static class VersionCompatibilityScanner {
-    public static global::System.Collections.Generic.IReadOnlyList<CompatibilityHit> Scan(DatabaseModel source, DatabaseModel target) {
-            global::System.ArgumentNullException.ThrowIfNull((object)source, "source");
-            global::System.ArgumentNullException.ThrowIfNull((object)target, "target");
+    public static IReadOnlyList<CompatibilityHit> Scan(DatabaseModel source, DatabaseModel target) {
+            ArgumentNullException.ThrowIfNull(source);
+            ArgumentNullException.ThrowIfNull(target);
             // Uses the catalog embedded in the assembly; the overload below takes an explicit
             // catalog.
             return Scan(source, target, VersionCompatibilityCatalog.LoadEmbedded());
         }
-    public static global::System.Collections.Generic.IReadOnlyList<CompatibilityHit> Scan(DatabaseModel source, DatabaseModel target, VersionCompatibilityCatalog catalog) {
-            global::System.ArgumentNullException.ThrowIfNull((object)source, "source");
-            global::System.ArgumentNullException.ThrowIfNull((object)target, "target");
-            global::System.ArgumentNullException.ThrowIfNull((object)catalog, "catalog");
+    public static IReadOnlyList<CompatibilityHit> Scan(DatabaseModel source, DatabaseModel target, VersionCompatibilityCatalog catalog) {
+            ArgumentNullException.ThrowIfNull(source);
+            ArgumentNullException.ThrowIfNull(target);
+            ArgumentNullException.ThrowIfNull(catalog);
             SqlEngineIdentity sourceIdentity = SqlEngineIdentity.From(source, catalog);
             SqlEngineIdentity targetIdentity = SqlEngineIdentity.From(target, catalog);
-            global::System.Collections.Generic.List<CompatibilityHit> hits = new global::System.Collections.Generic.List<CompatibilityHit>();
+            var hits = new List<CompatibilityHit>();
             foreach (CompatibilityRule rule in catalog.Rules) {
                 // A rule with a database setting, or with neither regexes nor data types, is
                 // checked once for the whole database rather than per object.
@@ -33,9 +33,7 @@ public static class VersionCompatibilityScanner {
                         hits.Add(ToHit(rule, sourceIdentity, targetIdentity, source.Name, "(database)", "", "DatabaseSettings"));
                     }
                 } else {
-                    foreach (global::System.ValueTuple<string, NamedObjectModel> item in EnumerateSourceObjects(source, rule)) {
-                        string kind = item.Item1;
-                        NamedObjectModel obj = item.Item2;
+                    foreach (var (kind, obj) in EnumerateSourceObjects(source, rule)) {
                         // Matching runs before firing, so the version checks only run for objects
                         // whose text or types already hit the rule.
                         if (ObjectMatches(rule, obj, kind) && RuleFires(rule, sourceIdentity, targetIdentity, catalog, obj)) {
@@ -57,21 +55,16 @@ public static class VersionCompatibilityScanner {
             if (src.IsUnknown || tgt.IsUnknown) {
                 return false;
             }
-            int minLevel, maxCompatibility;
             if (string.Equals(rule.Id, "ss-compat-level-not-supported", StringComparison.OrdinalIgnoreCase) || string.Equals(rule.DatabaseSetting, "CompatibilityLevel", StringComparison.OrdinalIgnoreCase)) {
-                maxCompatibility = catalog.MaxSupportedCompatibility(tgt.EngineMajor);
+                int maxCompatibility = catalog.MaxSupportedCompatibility(tgt.EngineMajor);
                 // Fires only when the source compatibility level is above the highest the target
                 // engine supports; a zero maximum means the catalog has no value and never fires.
                 return maxCompatibility > 0 && src.CompatibilityLevel > maxCompatibility;
             }
-            int? minCompatibility = rule.MinCompatibilityLevel;
-            if (minCompatibility.HasValue) {
-                minLevel = minCompatibility.GetValueOrDefault();
-                if (rule.Severity == CompatibilitySeverity.BehaviorChange) {
-                    // Rules whose id contains "psp" also fire when the move crosses level 160 or
-                    // 170, on top of their own minimum level.
-                    return Straddles(src.CompatibilityLevel, tgt.CompatibilityLevel, minLevel) || rule.Id.Contains("psp", StringComparison.OrdinalIgnoreCase) && (Straddles(src.CompatibilityLevel, tgt.CompatibilityLevel, 160) || Straddles(src.CompatibilityLevel, tgt.CompatibilityLevel, 170));
-                }
+            if (rule.MinCompatibilityLevel is int minLevel && rule.Severity == CompatibilitySeverity.BehaviorChange) {
+                // Rules whose id contains "psp" also fire when the move crosses level 160 or 170,
+                // on top of their own minimum level.
+                return Straddles(src.CompatibilityLevel, tgt.CompatibilityLevel, minLevel) || rule.Id.Contains("psp", StringComparison.OrdinalIgnoreCase) && (Straddles(src.CompatibilityLevel, tgt.CompatibilityLevel, 160) || Straddles(src.CompatibilityLevel, tgt.CompatibilityLevel, 170));
             }
             return false;
         }
@@ -81,66 +74,37 @@ public static class VersionCompatibilityScanner {
             if (tgt.IsUnknown) {
                 return false;
             }
-            int? firstValue; int introduced, minLevel;
-            int cutoff;
-            int? secondValue;
-            int introducedMajor;
             if (rule.Severity == CompatibilitySeverity.DiscontinuedOnTarget) {
-                secondValue = rule.RemovedEngineMajor;
                 // The removed version takes precedence over the deprecated one as the cutoff; with
                 // neither set the rule never fires.
-                firstValue = secondValue.HasValue ? secondValue : rule.DeprecatedEngineMajor;
-                if (firstValue.HasValue) {
-                    cutoff = firstValue.GetValueOrDefault();
-                    return tgt.EngineMajor >= cutoff;
-                }
-                return false;
+                int? cutoff = rule.RemovedEngineMajor ?? rule.DeprecatedEngineMajor;
+                return cutoff.HasValue && tgt.EngineMajor >= cutoff.Value;
             }
             if (rule.Severity == CompatibilitySeverity.Deprecated) {
                 // Deprecated rules fire for every matching object, whatever the versions.
                 return true;
             }
-            int? introducedValue;
             if (rule.Severity == CompatibilitySeverity.BehaviorChange) {
-                introducedValue = rule.IntroducedEngineMajor;
-                if (introducedValue.HasValue) {
-                    introducedMajor = introducedValue.GetValueOrDefault();
-                    if (tgt.EngineMajor >= introducedMajor) {
-                        // When the target has the feature, this fires if the source lacks it or
-                        // the target is newer in engine or compatibility level. For example,
-                        // source 15/150 and target 16/160 with the feature introduced in 16 fires.
-                        return src.EngineMajor < introducedMajor || tgt.EngineMajor > src.EngineMajor || tgt.CompatibilityLevel > src.CompatibilityLevel;
-                    }
+                if (rule.IntroducedEngineMajor is int introducedMajor && tgt.EngineMajor >= introducedMajor) {
+                    // When the target has the feature, this fires if the source lacks it or the
+                    // target is newer in engine or compatibility level. For example, source
+                    // 15/150 and target 16/160 with the feature introduced in 16 fires.
+                    return src.EngineMajor < introducedMajor || tgt.EngineMajor > src.EngineMajor || tgt.CompatibilityLevel > src.CompatibilityLevel;
                 }
-                secondValue = rule.MinCompatibilityLevel;
-                if (secondValue.HasValue) {
-                    int level = secondValue.GetValueOrDefault();
+                if (rule.MinCompatibilityLevel is int level) {
                     // Falls back to the compatibility level when the rule has no engine version or
                     // the target engine is older than it.
                     return Straddles(src.CompatibilityLevel, tgt.CompatibilityLevel, level);
                 }
                 return false;
             }
-            firstValue = rule.IntroducedEngineMajor;
-            if (firstValue.HasValue) {
-                introduced = firstValue.GetValueOrDefault();
-                // The target engine predates the feature, so the object cannot be deployed there
-                // as written.
-                if (tgt.EngineMajor < introduced) {
-                    return true;
-                }
+            // The target engine predates the feature, so the object cannot be deployed there as
+            // written.
+            if (rule.IntroducedEngineMajor is int introduced && tgt.EngineMajor < introduced) {
+                return true;
             }
-            secondValue = rule.MinCompatibilityLevel;
-            if (secondValue.HasValue) {
-                minLevel = secondValue.GetValueOrDefault();
-                introducedValue = rule.IntroducedEngineMajor;
-                bool introducedOnTarget;
-                if (introducedValue.HasValue) {
-                    introducedMajor = introducedValue.GetValueOrDefault();
-                    introducedOnTarget = tgt.EngineMajor >= introducedMajor;
-                } else {
-                    introducedOnTarget = true;
-                }
+            if (rule.MinCompatibilityLevel is int minLevel) {
+                bool introducedOnTarget = rule.IntroducedEngineMajor is not int introducedMajor || tgt.EngineMajor >= introducedMajor;
                 // A target level of zero is treated as unknown and never fires. With minimum 130
                 // and target engine new enough, a target at level 120 fires.
                 if (introducedOnTarget && tgt.CompatibilityLevel > 0 && tgt.CompatibilityLevel < minLevel) {
@@ -173,12 +137,12 @@ public static class VersionCompatibilityScanner {
             if (string.IsNullOrWhiteSpace(text)) {
                 return false;
             }
-            foreach (global::System.Text.RegularExpressions.Regex regex in rule.DefinitionRegexes) {
+            foreach (Regex regex in rule.DefinitionRegexes) {
                 try {
                     if (regex.IsMatch(text)) {
                         return true;
                     }
-                } catch (global::System.Text.RegularExpressions.RegexMatchTimeoutException) {
+                } catch (RegexMatchTimeoutException) {
                 }
             }
             return false;
@@ -199,31 +163,19 @@ public static class VersionCompatibilityScanner {
                 }
             }
             string text = ObjectText(obj);
-            foreach (string dt2 in types) {
-                bool found = text.Contains(dt2, StringComparison.OrdinalIgnoreCase);
+            foreach (string dt in types) {
+                // A "json" substring only counts for tables and types, and then only as "[json]"
+                // or " json", so names that merely contain "json" do not match.
+                bool found = text.Contains(dt, StringComparison.OrdinalIgnoreCase)
+                    && (!dt.Equals("json", StringComparison.OrdinalIgnoreCase) || obj is TableModel || obj is TypeModel);
                 if (found) {
-                    // A "json" substring only counts for tables and types, and then only as
-                    // "[json]" or " json", so names that merely contain "json" do not match.
-                    bool allowed = !dt2.Equals("json", StringComparison.OrdinalIgnoreCase);
-                    if (!allowed) {
-                        bool isTableOrType;
-                        if (!(obj is TableModel) && !(obj is TypeModel)) {
-                            isTableOrType = false;
-                        } else {
-                            isTableOrType = true;
-                        }
-                        allowed = isTableOrType;
-                    }
-                    found = allowed;
-                }
-                if (found) {
-                    return dt2.Equals("json", StringComparison.OrdinalIgnoreCase) ? text.Contains("[json]", StringComparison.OrdinalIgnoreCase) || text.Contains(" json", StringComparison.OrdinalIgnoreCase) : true;
+                    return dt.Equals("json", StringComparison.OrdinalIgnoreCase) ? text.Contains("[json]", StringComparison.OrdinalIgnoreCase) || text.Contains(" json", StringComparison.OrdinalIgnoreCase) : true;
                 }
             }
             return false;
         }
     private static string ObjectText(NamedObjectModel obj) {
-            global::System.Text.StringBuilder sb = new global::System.Text.StringBuilder();
+            var sb = new StringBuilder();
             // Gathers every piece of definition text an object or its table parts carry, one per
             // line, for substring and regex matching.
             sb.AppendLine(obj.CreateDdl);
@@ -247,13 +199,13 @@ public static class VersionCompatibilityScanner {
             }
             return sb.ToString();
         }
-    private static IEnumerable<global::System.ValueTuple<string, NamedObjectModel>> EnumerateSourceObjects(DatabaseModel source, CompatibilityRule rule) {
+    private static IEnumerable<(string Kind, NamedObjectModel Obj)> EnumerateSourceObjects(DatabaseModel source, CompatibilityRule rule) {
             // An empty kinds list means every object kind in ObjectTypeOrder.All.
             IEnumerable<string> kinds = rule.ObjectKinds.Count > 0 ? rule.ObjectKinds : ObjectTypeOrder.All;
             foreach (string kind in kinds) {
                 IReadOnlyDictionary<string, NamedObjectModel> coll = GetCollection(source, kind);
                 foreach (NamedObjectModel obj in coll.Values) {
-                    yield return new global::System.ValueTuple<string, NamedObjectModel>(kind, obj);
+                    yield return (kind, obj);
                 }
             }
         }
@@ -301,23 +253,19 @@ public static class VersionCompatibilityScanner {
                 return Cast<PermissionModel>(db.Permissions);
             }
             // Unknown kinds yield an empty collection, so the rule matches nothing for them.
-            return new Dictionary<string, NamedObjectModel>(global::System.StringComparer.OrdinalIgnoreCase);
+            return new Dictionary<string, NamedObjectModel>(StringComparer.OrdinalIgnoreCase);
         }
     private static IReadOnlyDictionary<string, NamedObjectModel> Cast<T>(Dictionary<string, T> src) where T : NamedObjectModel {
             // Rebuilds each collection as a base-typed dictionary with case-insensitive keys.
-            return global::System.Linq.Enumerable.ToDictionary<global::System.Collections.Generic.KeyValuePair<string, T>, string, NamedObjectModel>((global::System.Collections.Generic.IEnumerable<global::System.Collections.Generic.KeyValuePair<string, T>>)src, (global::System.Collections.Generic.KeyValuePair<string, T> kv) => {
-                return kv.Key;
-            } ,(global::System.Collections.Generic.KeyValuePair<string, T> kv) => {
-                return kv.Value;
-            } , global::System.StringComparer.OrdinalIgnoreCase);
+            return src.ToDictionary(kv => kv.Key, kv => (NamedObjectModel)kv.Value, StringComparer.OrdinalIgnoreCase);
         }
     private static bool Straddles(int a, int b, int level) {
             // True when the level lies between a and b, in either direction. For example, a=150,
             // b=160, level=160 gives true; a=b=160 gives false.
-            return a < level && b >= level || b < level && !(a < level);
+            return a < level && b >= level || b < level && a >= level;
         }
     private static CompatibilityHit ToHit(CompatibilityRule rule, SqlEngineIdentity src, SqlEngineIdentity tgt, string database, string objectName, string objectKey, string kind) {
-            global::System.Text.StringBuilder sbDeploy = new global::System.Text.StringBuilder();
+            var sbDeploy = new StringBuilder();
             if (!string.IsNullOrWhiteSpace(rule.WhenSourceNewer)) {
                 sbDeploy.AppendLine(rule.WhenSourceNewer);
             }
