@@ -61,24 +61,24 @@ public static class TextDiff
 
         var left = new List<SplitDiffLine>();
         var right = new List<SplitDiffLine>();
-        var i2 = 0;
-        while (i2 < ops.Count)
+        var i = 0;
+        while (i < ops.Count)
         {
-            if (ops[i2].Operation == DiffOperation.Equal)
+            if (ops[i].Operation == DiffOperation.Equal)
             {
-                left.Add(new SplitDiffLine { Text = ops[i2].Text, Operation = DiffOperation.Equal });
-                right.Add(new SplitDiffLine { Text = ops[i2].Text, Operation = DiffOperation.Equal });
-                i2++;
+                left.Add(new SplitDiffLine { Text = ops[i].Text, Operation = DiffOperation.Equal });
+                right.Add(new SplitDiffLine { Text = ops[i].Text, Operation = DiffOperation.Equal });
+                i++;
                 continue;
             }
 
             // A maximal changed run: pair the deletes with the inserts row by row.
             var deletes = new List<string>();
-            while (i2 < ops.Count && ops[i2].Operation == DiffOperation.Delete)
-                deletes.Add(ops[i2++].Text);
+            while (i < ops.Count && ops[i].Operation == DiffOperation.Delete)
+                deletes.Add(ops[i++].Text);
             var inserts = new List<string>();
-            while (i2 < ops.Count && ops[i2].Operation == DiffOperation.Insert)
-                inserts.Add(ops[i2++].Text);
+            while (i < ops.Count && ops[i].Operation == DiffOperation.Insert)
+                inserts.Add(ops[i++].Text);
 
             // Changed runs pair deletes and inserts row by row; e.g. 3 deletes and 1 insert give
             // one paired row with character spans and two rows with an empty right side.

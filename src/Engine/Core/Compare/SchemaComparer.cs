@@ -235,7 +235,7 @@ public sealed class SchemaComparer
         var r = new Dictionary<string, NamedObjectModel>(StringComparer.OrdinalIgnoreCase);
         // Keys keep the source dictionary's strings, but lookups become case-insensitive.
         foreach (var kv in src)
-            r[kv.Key] = (NamedObjectModel)kv.Value;
+            r[kv.Key] = kv.Value;
         return r;
     }
 

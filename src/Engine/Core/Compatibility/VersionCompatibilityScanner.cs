@@ -169,7 +169,7 @@ public static class VersionCompatibilityScanner {
                 bool found = text.Contains(dt, StringComparison.OrdinalIgnoreCase)
                     && (!dt.Equals("json", StringComparison.OrdinalIgnoreCase) || obj is TableModel || obj is TypeModel);
                 if (found) {
-                    return dt.Equals("json", StringComparison.OrdinalIgnoreCase) ? text.Contains("[json]", StringComparison.OrdinalIgnoreCase) || text.Contains(" json", StringComparison.OrdinalIgnoreCase) : true;
+                    return !dt.Equals("json", StringComparison.OrdinalIgnoreCase) || text.Contains("[json]", StringComparison.OrdinalIgnoreCase) || text.Contains(" json", StringComparison.OrdinalIgnoreCase);
                 }
             }
             return false;

@@ -129,11 +129,11 @@ public static class SmoScripting
                 // A SET is kept only once per option name. The ANSI_NULLS, QUOTED_IDENTIFIER and
                 // ANSI_PADDING SETs are always dropped because the file preamble already covers
                 // them.
-                if (IsSessionSetLine(trimmed, out var setName1))
+                if (IsSessionSetLine(trimmed, out var setName))
                 {
-                    if (FilePreambleSessionOptions.Contains(setName1))
+                    if (FilePreambleSessionOptions.Contains(setName))
                         continue;
-                    if (leadingHeader.Exists(s => s.StartsWith("SET " + setName1, StringComparison.OrdinalIgnoreCase)))
+                    if (leadingHeader.Exists(s => s.StartsWith("SET " + setName, StringComparison.OrdinalIgnoreCase)))
                         continue;
                     leadingHeader.Add(EnsureSetSemicolon(trimmed));
                     continue;
@@ -154,12 +154,12 @@ public static class SmoScripting
             {
                 // A session SET after body lines is taken to end the body. Any non-SET line after
                 // it falls through and is added back to the body.
-                if (IsSessionSetLine(trimmed, out var setName3))
+                if (IsSessionSetLine(trimmed, out var setName))
                 {
                     state = "trailing_sets";
                     // Session-SET im Tail-Block → ebenfalls Header
-                    if (!FilePreambleSessionOptions.Contains(setName3)
-                        && !leadingHeader.Exists(s => s.StartsWith("SET " + setName3, StringComparison.OrdinalIgnoreCase)))
+                    if (!FilePreambleSessionOptions.Contains(setName)
+                        && !leadingHeader.Exists(s => s.StartsWith("SET " + setName, StringComparison.OrdinalIgnoreCase)))
                         leadingHeader.Add(EnsureSetSemicolon(trimmed));
                 }
                 else if (IsCreateIndexLine(trimmed))

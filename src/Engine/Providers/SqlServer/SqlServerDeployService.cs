@@ -200,8 +200,7 @@ ORDER BY backup_finish_date DESC;";
         SqlTransaction? tx = null;
         if (useTx)
         {
-            var dbTx = await conn.BeginTransactionAsync(ct).ConfigureAwait(false);
-            tx = (SqlTransaction)dbTx;
+            tx = (SqlTransaction)await conn.BeginTransactionAsync(ct).ConfigureAwait(false);
             progress?.Report($"  Wrapping {ordered.Count} auto script(s) in a transaction for [{database}].");
         }
 
@@ -218,9 +217,9 @@ ORDER BY backup_finish_date DESC;";
                 (entry.Purpose is "constraints" or "trigger" or "index");
             if (skipFollowOn)
             {
-                string skEr = "Skipped: table_create failed for " + entry.Object;
-                outcome.FailedScripts.Add(new DeployFailureRecord { FileName = entry.FileName, Error = skEr });
-                progress?.Report("  SKIPPED [" + entry.FileName + "]: " + skEr);
+                string skipError = "Skipped: table_create failed for " + entry.Object;
+                outcome.FailedScripts.Add(new DeployFailureRecord { FileName = entry.FileName, Error = skipError });
+                progress?.Report("  SKIPPED [" + entry.FileName + "]: " + skipError);
                 continue;
             }
             try
