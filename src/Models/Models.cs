@@ -33,7 +33,7 @@ public sealed class ConnectionInfo
     {
         // A blank database connects to master.
         var initial = string.IsNullOrWhiteSpace(database) ? "master" : database;
-        var requiresColumnEncryption = Auth is AuthMode.EntraPassword or AuthMode.EntraIntegrated or AuthMode.EntraDefault;
+        var usesEntraAuth = Auth is AuthMode.EntraPassword or AuthMode.EntraIntegrated or AuthMode.EntraDefault;
         // Encryption is always mandatory; a timeout of 0 or less falls back to 30 seconds.
         var sqlBuilder = new Microsoft.Data.SqlClient.SqlConnectionStringBuilder
         {
@@ -77,7 +77,7 @@ public sealed class ConnectionInfo
         }
 
         var connStr = sqlBuilder.ConnectionString;
-        if (requiresColumnEncryption)
+        if (usesEntraAuth)
         {
             var authName = Auth switch
             {

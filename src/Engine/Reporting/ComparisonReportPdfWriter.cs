@@ -543,7 +543,7 @@ public static class ComparisonReportPdfWriter
             int contentObj = first + i * 2 + 1;
             // Image object 3 is referenced only when it exists, which matches the numbering above.
             var xres = hasImage ? "/XObject << /Im1 3 0 R >> " : "";
-            objs.Add(Enc($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 792 612] /Contents {contentObj} 0 R " +
+            objs.Add(Enc($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 {Inv(PageW)} {Inv(PageH)}] /Contents {contentObj} 0 R " +
                          $"/Resources << {xres}/Font << /F1 {f1} 0 R /F2 {f2} 0 R /F3 {f3} 0 R >> >> >>"));
             objs.Add(StreamObj(pages[i]));
         }

@@ -54,13 +54,7 @@ public sealed class ColumnModel
                 case "varchar":
                 case "nvarchar":
                 case "varbinary":
-                    string len;
-                    if (MaxLength != -1)
-                    { len = MaxLength.ToString(); }
-                    else
-                    { len = "max"; }
-
-                    typeStr += "(" + len + ")";
+                    typeStr += "(" + (MaxLength != -1 ? MaxLength.ToString() : "max") + ")";
                     break;
                 case "decimal":
                 case "numeric":
