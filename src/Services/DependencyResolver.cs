@@ -83,11 +83,16 @@ public static class DependencyResolver
             var blockedFiles = closure.Where(f => blocked.Contains(ObjectKey(f))
                     || NeededObjectKeys(db, new HashSet<DeployAutoFile>(new[] { f }, FileComparer.Instance), sourceModel).Any(blocked.Contains))
                 .ToHashSet(FileComparer.Instance);
-            for (var grew = true; grew;)
+            if (blockedFiles.Count > 0)
             {
-                var next = closure.Where(f => !blockedFiles.Contains(f) && Predecessors(db, f, sourceModel).Any(blockedFiles.Contains)).ToList();
-                blockedFiles.UnionWith(next);
-                grew = next.Count > 0;
+                // Predecessors are worked out once per file, not again in every round.
+                var predecessors = closure.ToDictionary(f => f, f => Predecessors(db, f, sourceModel).ToList(), FileComparer.Instance);
+                for (var grew = true; grew;)
+                {
+                    var next = closure.Where(f => !blockedFiles.Contains(f) && predecessors[f].Any(blockedFiles.Contains)).ToList();
+                    blockedFiles.UnionWith(next);
+                    grew = next.Count > 0;
+                }
             }
 
             // Every auto file ends up in exactly one list: WillRun, BlockedManual or Skipped.
